@@ -1,0 +1,264 @@
+using System;
+using System.Collections.Generic;
+using System.Web;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Utilities;
+using Microsoft.SharePoint.WebControls;
+using System.Collections;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+namespace BulkListActions
+{
+    public partial class Move : LayoutsPageBase
+    {
+        private const string MAIN_TABLE_ID = "tblMain";
+        private const string LABEL = "lbl{0}";
+        private const string FIELD = "fld{0}";
+        private const string CHECK = "cb{0}";
+        private const string DROPDOWN = "ddl{0}";
+        private const string LABEL_CSS = "ms-formlabel";
+        private const string FIELD_CSS = "ms-formbody";
+
+        //Controls
+        protected Literal litMessages;
+        protected Panel pnlMetadata, inputForm;
+        protected DropDownList ddlDestination;
+        protected Button btnSave, btnCancel;
+
+        //private vars
+        private string[] IDs;
+        private string listID;
+        private ArrayList CTNames = new ArrayList();
+        private string referrer, webID, webUrl, listUrl;
+		protected RadioButtonList cbWebs;
+
+
+        //events
+        protected override void OnInit(EventArgs e)
+        {
+
+            //get ids and listID from query string
+            string itemIDs = Page.Request.QueryString["IDs"];
+            listID = Page.Request.QueryString["ListID"];
+            referrer = Page.Request.QueryString["referrer"];
+            using (SPSite s = new SPSite(referrer))
+            {
+                using (SPWeb w = s.OpenWeb())
+                {
+                    if (w.Url == referrer)
+                    {
+                        webID = w.ID.ToString();
+                        webUrl = w.Url;
+                        listUrl = w.Lists[new Guid(listID)].DefaultViewUrl;
+                    }
+                }
+            }
+
+            IDs = itemIDs.Split('_');
+
+            using (SPSite s = new SPSite(referrer))
+            {
+                using (SPWeb w = s.OpenWeb(new Guid(webID)))
+                {
+                    SPList l = w.Lists[new Guid(listID)];
+
+                    foreach (string i in IDs)
+                    {
+                        try
+                        {
+                            SPListItem item = l.GetItemByUniqueId(new Guid(i));
+                            if (item != null)
+                            {
+                                if (item.ContentType != null)
+                                {
+                                    CTNames.Add(item.ContentType.Name);
+                                }
+                            }
+                        }
+                        catch
+                        {
+                            SPUtility.TransferToErrorPage(
+                                    "List item doesn't exist. {0} {1}",
+                                    "Click here to go back to the list.",
+                                    referrer
+                                    );
+                        }
+                    }
+                }
+            }
+        }
+
+        protected override void OnLoad(EventArgs e)
+        {
+            if (Request.HttpMethod == "POST")
+                SPUtility.ValidateFormDigest();
+
+            if (Request.HttpMethod == "POST")
+                SPUtility.ValidateFormDigest();
+
+            if (!Page.IsPostBack)
+            {
+                DisplayWebs();
+            }
+        }
+        protected void BtnSubmit_Click(Object sender, EventArgs e)
+        {
+            try
+            {
+                using (SPSite siteTarget = new SPSite(referrer))
+                {
+                    using (SPWeb webTarget = siteTarget.OpenWeb(new Guid(webID)))
+                    {
+                        SPList listSource = webTarget.Lists[new Guid(listID)];
+                        SPList listTarget;
+							if(cbWebs.SelectedValue != webTarget.ID.ToString())
+								listTarget = siteTarget.AllWebs[new Guid(cbWebs.SelectedValue)].Lists[ddlDestination.SelectedValue];
+							else
+								listTarget = webTarget.Lists[ddlDestination.SelectedValue];
+
+                        //check that current user has rights to create items in destination library
+                        if (listTarget.DoesUserHavePermissions(SPBasePermissions.AddListItems) &&
+                            listTarget.DoesUserHavePermissions(SPBasePermissions.EditListItems) &&
+                            listSource.DoesUserHavePermissions(SPBasePermissions.DeleteListItems)
+                            )
+                        {
+                            if (CTNames.Count > 0)
+                                AddMissingContentTypesToList(cbWebs.SelectedValue);
+
+                            MoveItems(listSource, listTarget);
+                        }
+                        else
+                        {
+                            SPUtility.TransferToErrorPage(
+                                "You don't have sufficient rights to move documents. {0} {1}",
+                                "Click here to go back to the list.",
+                                referrer
+                                );
+                        }
+
+                    }
+                }
+
+                Response.Redirect(listUrl);
+            }
+            catch (System.Threading.ThreadAbortException) { }
+            catch (Exception ex)
+            {
+                SPUtility.TransferToErrorPage(
+                    ex.Message + " {0} {1}",
+                    "Click here to go back to the list.",
+                    referrer
+                    );
+            }
+        }
+
+
+        protected void BtnCancel_Click(Object sender, EventArgs e)
+        {
+            Response.Redirect(listUrl);
+        }
+
+        protected void DisplayLibraries(object sender, EventArgs e)
+        {
+            using (SPSite site = new SPSite(SPContext.Current.Site.Url))
+            {
+                using (SPWeb web = site.OpenWeb(new Guid(cbWebs.SelectedValue)))
+                {
+                    ddlDestination.Items.Clear();
+
+                    foreach (SPList l in web.Lists)
+                    {
+                        if (l.BaseType == SPBaseType.DocumentLibrary && !l.Hidden)
+                            ddlDestination.Items.Add(l.Title);
+                    }
+                }
+            }
+        }
+
+        private void AddMissingContentTypesToList(string webID)
+        {
+            SPSecurity.CodeToRunElevated elevated = null;
+            try
+            {
+                if (elevated == null)
+                    elevated = delegate ()
+                    {
+                        using (SPSite site = new SPSite(referrer))
+                        {
+                            using (SPWeb web = site.OpenWeb(new Guid(webID)))
+                            {
+                                SPList destList = web.Lists[ddlDestination.SelectedValue];
+                                if (destList.ContentTypesEnabled)
+                                {
+                                    ArrayList destListCTs = new ArrayList();
+                                    foreach (string ct in CTNames)
+                                    {
+                                        destListCTs.Clear();
+                                        foreach (SPContentType t in destList.ContentTypes)
+                                            destListCTs.Add(t.Name);
+
+                                        if (!destListCTs.Contains(ct))
+                                        {
+                                            SPContentType siteCT = web.ContentTypes[ct];
+                                            destList.ContentTypes.Add(siteCT);
+                                        }
+                                    }
+                                    destList.Update();
+                                }
+                                else
+                                {
+                                    destList.ContentTypesEnabled = true;
+                                    destList.Update();
+                                    this.AddMissingContentTypesToList(webID);
+                                }
+                            }
+                        }
+                    };
+                SPSecurity.RunWithElevatedPrivileges(elevated);
+            }
+            catch
+            {
+                SPUtility.TransferToErrorPage(
+                            "Can not add content types to destination library. {0} {1}",
+                            "Click here to go back to the list.",
+                            referrer
+                            );
+            }
+        }
+
+        private void MoveItems(SPList srcList, SPList destList)
+        {
+            foreach (string itemID in IDs)
+            {
+                Guid itemGUID = new Guid(itemID);
+                SPListItem li = srcList.GetItemByUniqueId(itemGUID);
+                if (li.ContentType != null && li.ContentType.Name != "Folder")
+                {
+                    CopyFile(li, destList.Title);
+                    li.Delete();
+                }
+                else
+                {
+                    string sourceUrl = this.Web.Url + "/" + li.Folder.Url;
+                    string webUrl = this.Site.AllWebs[new Guid(cbWebs.SelectedValue)].Url;
+                    String destinationFolderUrl = webUrl + "/" + ddlDestination.SelectedValue + "/" + li.Folder.Name;
+                    Helper.Move(sourceUrl, destinationFolderUrl);
+                }
+            }
+        }
+		protected void DisplayWebs()
+		{
+			using (SPSite site = new SPSite(SPContext.Current.Site.Url))
+            {
+                    cbWebs.Items.Clear();
+                    foreach (SPWeb subWeb in site.AllWebs)
+                    {
+						System.Web.UI.WebControls.ListItem subWebItem = new System.Web.UI.WebControls.ListItem(subWeb.ServerRelativeUrl, subWeb.ID.ToString());
+
+						cbWebs.Items.Add(subWebItem);
+					}
+            }
+		}
+}
+}
