@@ -115,6 +115,7 @@ namespace BulkListActions
                 Response.Redirect(listUrl);
 
             }
+            catch (System.Threading.ThreadAbortException) { }
             catch (Exception ex)
             {
                 throw new Exception("Error while updating metadata: " + ex.Message);

@@ -247,6 +247,19 @@ namespace BulkListActions
                 }
             }
         }
+        private void CopyFile(SPListItem li, string destListTitle)
+        {
+            // the library of that title in the chosen web, with the content type and the fields that it also holds
+            SPList destList = this.Site.AllWebs[new Guid(cbWebs.SelectedValue)].Lists[destListTitle];
+            SPListItem newItem = destList.RootFolder.Files.Add(li.File.Name, li.File.OpenBinary(), true).Item;
+            newItem["ContentType"] = li.ContentType.Name;
+            foreach (SPField field in li.Fields)
+            {
+                if (destList.Fields.ContainsField(field.InternalName))
+                    newItem[field.InternalName] = li[field.InternalName];
+            }
+            newItem.Update();
+        }
 		protected void DisplayWebs()
 		{
 			using (SPSite site = new SPSite(SPContext.Current.Site.Url))
