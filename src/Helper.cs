@@ -79,6 +79,7 @@ namespace BulkListActions
         {
             string result = "";
             string webUrl = GetWebURL(oldUrl);
+            if (webUrl == null) return false;
             oldUrl = oldUrl.Substring(webUrl.Length + 1);
             newUrl = newUrl.Substring(webUrl.Length + 1);
             return Move(webUrl, oldUrl, newUrl, out result);
@@ -93,7 +94,7 @@ namespace BulkListActions
             string postdata = "method=move+document%3a12.0.4518.1016&service_name=%2f&oldUrl={0}&newUrl={1}" +
                               "&url_list=[]&rename_option={2}&put_option={3}&docopy={4}";
 
-            postdata = String.Format(postdata, oldUrl, newUrl, renameOption, putOption, docopy.ToString().ToLower());
+            postdata = String.Format(postdata, HttpUtility.UrlEncode(oldUrl), HttpUtility.UrlEncode(newUrl), renameOption, putOption, docopy.ToString().ToLower());
 
             try
             {

@@ -43,12 +43,15 @@ namespace BulkListActions
                 SPWebCollection webSPWebs = site.AllWebs;
                 foreach (SPWeb web in webSPWebs)
                 {
-                    if (web.Url == referrer)
+                    using (web)
                     {
-                        webID = web.ID.ToString();
-                        webUrl = web.Url;
-                        listUrl = web.Lists[new Guid(listID)].DefaultViewUrl;
-                        break;
+                        if (web.Url == referrer)
+                        {
+                            webID = web.ID.ToString();
+                            webUrl = web.Url;
+                            listUrl = web.Lists[new Guid(listID)].DefaultViewUrl;
+                            break;
+                        }
                     }
                 }
             }

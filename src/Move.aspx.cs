@@ -31,6 +31,7 @@ namespace BulkListActions
         private string listID;
         private ArrayList CTNames = new ArrayList();
         private string referrer, webID, webUrl, listUrl;
+        private bool canManageDestination;
 		protected RadioButtonList cbWebs;
 
 
@@ -123,6 +124,7 @@ namespace BulkListActions
                             listSource.DoesUserHavePermissions(SPBasePermissions.DeleteListItems)
                             )
                         {
+                            canManageDestination = listTarget.DoesUserHavePermissions(SPBasePermissions.ManageLists);
                             if (CTNames.Count > 0)
                                 AddMissingContentTypesToList(cbWebs.SelectedValue);
 
@@ -146,7 +148,7 @@ namespace BulkListActions
             catch (Exception ex)
             {
                 SPUtility.TransferToErrorPage(
-                    ex.Message + " {0} {1}",
+                    ex.Message.Replace("{", "{{").Replace("}", "}}") + " {0} {1}",
                     "Click here to go back to the list.",
                     referrer
                     );
@@ -200,7 +202,8 @@ namespace BulkListActions
 
                                         if (!destListCTs.Contains(ct))
                                         {
-                                            SPContentType siteCT = web.ContentTypes[ct];
+                                            if (!canManageDestination) throw new UnauthorizedAccessException();
+                                            SPContentType siteCT = web.AvailableContentTypes[ct];
                                             destList.ContentTypes.Add(siteCT);
                                         }
                                     }
@@ -208,6 +211,7 @@ namespace BulkListActions
                                 }
                                 else
                                 {
+                                    if (!canManageDestination) throw new UnauthorizedAccessException();
                                     destList.ContentTypesEnabled = true;
                                     destList.Update();
                                     this.AddMissingContentTypesToList(webID);
@@ -241,24 +245,29 @@ namespace BulkListActions
                 else
                 {
                     string sourceUrl = this.Web.Url + "/" + li.Folder.Url;
-                    string webUrl = this.Site.AllWebs[new Guid(cbWebs.SelectedValue)].Url;
-                    String destinationFolderUrl = webUrl + "/" + ddlDestination.SelectedValue + "/" + li.Folder.Name;
-                    Helper.Move(sourceUrl, destinationFolderUrl);
+                    string webUrl;
+                    using (SPWeb web = this.Site.AllWebs[new Guid(cbWebs.SelectedValue)]) webUrl = web.Url;
+                    String destinationFolderUrl = webUrl + "/" + destList.RootFolder.Url + "/" + li.Folder.Name;
+                    if (!Helper.Move(sourceUrl, destinationFolderUrl))
+                        throw new Exception("Can not move folder " + li.Folder.Name + ".");
                 }
             }
         }
         private void CopyFile(SPListItem li, string destListTitle)
         {
             // the library of that title in the chosen web, with the content type and the fields that it also holds
-            SPList destList = this.Site.AllWebs[new Guid(cbWebs.SelectedValue)].Lists[destListTitle];
-            SPListItem newItem = destList.RootFolder.Files.Add(li.File.Name, li.File.OpenBinary(), true).Item;
-            newItem["ContentType"] = li.ContentType.Name;
-            foreach (SPField field in li.Fields)
+            using (SPWeb web = this.Site.AllWebs[new Guid(cbWebs.SelectedValue)])
             {
-                if (destList.Fields.ContainsField(field.InternalName))
-                    newItem[field.InternalName] = li[field.InternalName];
+                SPList destList = web.Lists[destListTitle];
+                SPListItem newItem = destList.RootFolder.Files.Add(li.File.Name, li.File.OpenBinary(), true).Item;
+                newItem["ContentType"] = li.ContentType.Name;
+                foreach (SPField field in li.Fields)
+                {
+                    if (destList.Fields.ContainsField(field.InternalName))
+                        newItem[field.InternalName] = li[field.InternalName];
+                }
+                newItem.Update();
             }
-            newItem.Update();
         }
 		protected void DisplayWebs()
 		{
@@ -267,9 +276,12 @@ namespace BulkListActions
                     cbWebs.Items.Clear();
                     foreach (SPWeb subWeb in site.AllWebs)
                     {
-						System.Web.UI.WebControls.ListItem subWebItem = new System.Web.UI.WebControls.ListItem(subWeb.ServerRelativeUrl, subWeb.ID.ToString());
+                        using (subWeb)
+                        {
+							System.Web.UI.WebControls.ListItem subWebItem = new System.Web.UI.WebControls.ListItem(subWeb.ServerRelativeUrl, subWeb.ID.ToString());
 
-						cbWebs.Items.Add(subWebItem);
+							cbWebs.Items.Add(subWebItem);
+                        }
 					}
             }
 		}

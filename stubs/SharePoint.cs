@@ -13,7 +13,7 @@ using System.Xml.Linq;
 namespace Microsoft.SharePoint
 {
     public enum SPBaseType { GenericList, DocumentLibrary }
-    [Flags] public enum SPBasePermissions { AddListItems = 2, EditListItems = 4, DeleteListItems = 8 }
+    [Flags] public enum SPBasePermissions { AddListItems = 2, EditListItems = 4, DeleteListItems = 8, ManageLists = 16 }
     public enum SPFieldType { Text, User, DateTime }
 
     public class SPSite : IDisposable
@@ -74,7 +74,9 @@ namespace Microsoft.SharePoint
         public string Url => Site.Url + ServerRelativeUrl.TrimEnd('/');
         public bool AllowUnsafeUpdates { get; set; }
         public SPListCollection Lists => new SPListCollection(this);
-        public SPContentTypeCollection ContentTypes => new SPContentTypeCollection(X);
+        /// <summary>The content types of this web and of the webs above it.</summary>
+        public SPContentTypeCollection AvailableContentTypes => new SPContentTypeCollection(Site.AllWebs.Cast<SPWeb>()
+            .Where(w => (Url + "/").StartsWith(w.Url + "/", StringComparison.OrdinalIgnoreCase)).Select(w => w.X).ToArray());
         public SPUserCollection AllUsers => new SPUserCollection(Site.X);
         public SPUser EnsureUser(string login) => AllUsers.Users
             .FirstOrDefault(u => string.Equals(u.LoginName, login, StringComparison.OrdinalIgnoreCase))
@@ -119,15 +121,15 @@ namespace Microsoft.SharePoint
 
     public class SPContentTypeCollection : IEnumerable
     {
-        readonly XElement parent;
-        internal SPContentTypeCollection(XElement parent) { this.parent = parent; }
+        readonly XElement[] parents;
+        internal SPContentTypeCollection(params XElement[] parents) { this.parents = parents; }
         public SPContentType this[string name] => this.Cast<SPContentType>().FirstOrDefault(t => t.Name == name);
         public SPContentType Add(SPContentType type)
         {
-            parent.Add(new XElement("ct", new XAttribute("name", type.Name)));
+            parents[0].Add(new XElement("ct", new XAttribute("name", type.Name)));
             return type;
         }
-        public IEnumerator GetEnumerator() => parent.Elements("ct").Select(x => new SPContentType((string)x.Attribute("name"))).GetEnumerator();
+        public IEnumerator GetEnumerator() => parents.SelectMany(p => p.Elements("ct")).Select(x => new SPContentType((string)x.Attribute("name"))).GetEnumerator();
     }
 
     public class SPField

@@ -55,11 +55,29 @@ namespace BulkListActions.Tests
         }
 
         [Fact]
-        public void ContentTypeMissingFromTheDestinationWebShowsTheErrorPage()
+        public void ContentTypesComeFromParentWebsAndAreAddedOnlyWithTheRightToManageTheLibrary()
         {
-            Page page = MoveTo(Open("", "b1", "c2"), "a1", "Shared");
-            Assert.Contains("Can not add content types to destination library.", page.Body);
+            Host.Edit(site => site.Descendants("list").Single(l => (string)l.Attribute("id") == Host.Id("b2")).SetAttributeValue("perms", "AddListItems, EditListItems, DeleteListItems"));
+            Page refused = MoveTo(Open("", "b1", "c2"), "a0", "Archive");
+            Assert.Contains("Can not add content types to destination library.", refused.Body);
             Assert.NotNull(Host.Item("c2"));
+            Assert.DoesNotContain(Host.Site().Descendants("list").Single(l => (string)l.Attribute("id") == Host.Id("b2")).Elements("ct"), t => (string)t.Attribute("name") == "Contract");
+
+            Page moved = MoveTo(Open("", "b1", "c2"), "a1", "Shared");
+            Assert.Equal(HttpStatusCode.Found, moved.Status);
+            Assert.Equal("Contract", (string)Host.Item("b6", "Shared/contract.txt").Attribute("ct"));
+        }
+
+        [Fact]
+        public void FoldersGoToTheLibrarysUrlAndAFailedFolderMoveShowsTheErrorPage()
+        {
+            Host.Edit(site => site.Descendants("list").Single(l => (string)l.Attribute("id") == Host.Id("b2")).SetAttributeValue("title", "Old Files"));
+            MoveTo(Open("", "b1", "c3"), "a0", "Old Files");
+            Assert.NotNull(Host.Item("b2", "Archive/Plans/plan.txt"));
+
+            Page failed = MoveTo(Open("/sub", "b6", "c7"), "a0", "Old Files");
+            Assert.Contains("Can not move folder Drafts.", failed.Body);
+            Assert.NotNull(Host.Item("b6", "Shared/Drafts"));
         }
 
         [Theory]
@@ -88,6 +106,7 @@ namespace BulkListActions.Tests
             Assert.Equal(Host.Url + "/sub", Helper.GetWebURL(Host.Url + "/sub/Shared/notes.txt"));
             Assert.Equal(Host.Url, Helper.GetWebURL(Host.Url + "/Documents/Plans"));
             Assert.False(Helper.Move(Host.Url + "/Documents/Missing", Host.Url + "/Archive/Missing"));
+            Assert.False(Helper.Move("http://127.0.0.1:1/Documents/Plans", "http://127.0.0.1:1/Archive/Plans"));
             Assert.NotNull(Host.Item("b1", "Documents/Plans"));
         }
     }
