@@ -245,8 +245,7 @@ namespace BulkListActions
                 else
                 {
                     string sourceUrl = this.Web.Url + "/" + li.Folder.Url;
-                    string webUrl;
-                    using (SPWeb web = this.Site.AllWebs[new Guid(cbWebs.SelectedValue)]) webUrl = web.Url;
+                    string webUrl = destList.ParentWeb.Url;
                     String destinationFolderUrl = webUrl + "/" + destList.RootFolder.Url + "/" + li.Folder.Name;
                     if (!Helper.Move(sourceUrl, destinationFolderUrl))
                         throw new Exception("Can not move folder " + li.Folder.Name + ".");

@@ -42,9 +42,10 @@ namespace Microsoft.SharePoint
         public SPWebCollection AllWebs => new SPWebCollection(this);
         public SPWeb OpenWeb() => WebAt(openedUrl);
         public SPWeb OpenWeb(Guid id) => AllWebs[id];
-        internal SPWeb WebAt(string url) => AllWebs.Cast<SPWeb>()
-            .Where(w => (url + "/").StartsWith(w.Url + "/", StringComparison.OrdinalIgnoreCase))
-            .OrderBy(w => w.Url.Length).Last();
+        /// <summary>The webs that url lies in, the root web and those below it down to url's own.</summary>
+        internal IEnumerable<SPWeb> WebsAt(string url) => AllWebs.Cast<SPWeb>()
+            .Where(w => (url + "/").StartsWith(w.Url + "/", StringComparison.OrdinalIgnoreCase));
+        internal SPWeb WebAt(string url) => WebsAt(url).OrderBy(w => w.Url.Length).Last();
         internal void Save()
         {
             lock (sync)
@@ -75,8 +76,7 @@ namespace Microsoft.SharePoint
         public bool AllowUnsafeUpdates { get; set; }
         public SPListCollection Lists => new SPListCollection(this);
         /// <summary>The content types of this web and of the webs above it.</summary>
-        public SPContentTypeCollection AvailableContentTypes => new SPContentTypeCollection(Site.AllWebs.Cast<SPWeb>()
-            .Where(w => (Url + "/").StartsWith(w.Url + "/", StringComparison.OrdinalIgnoreCase)).Select(w => w.X).ToArray());
+        public SPContentTypeCollection AvailableContentTypes => new SPContentTypeCollection(Site.WebsAt(Url).Select(w => w.X).ToArray());
         public SPUserCollection AllUsers => new SPUserCollection(Site.X);
         public SPUser EnsureUser(string login) => AllUsers.Users
             .FirstOrDefault(u => string.Equals(u.LoginName, login, StringComparison.OrdinalIgnoreCase))
@@ -169,9 +169,9 @@ namespace Microsoft.SharePoint
 
     public class SPList
     {
-        internal readonly SPWeb Web;
+        public readonly SPWeb ParentWeb;
         internal readonly XElement X;
-        internal SPList(SPWeb web, XElement x) { Web = web; X = x; }
+        internal SPList(SPWeb web, XElement x) { ParentWeb = web; X = x; }
         public Guid ID => (Guid)X.Attribute("id");
         public string Title => (string)X.Attribute("title");
         public SPBaseType BaseType => (SPBaseType)Enum.Parse(typeof(SPBaseType), (string)X.Attribute("type"));
@@ -190,7 +190,7 @@ namespace Microsoft.SharePoint
         public SPListItem GetItemByUniqueId(Guid id) => Items[id];
         public bool DoesUserHavePermissions(SPBasePermissions permissions) =>
             (permissions & (SPBasePermissions)Enum.Parse(typeof(SPBasePermissions), (string)X.Attribute("perms"))) == permissions;
-        public void Update() => Web.Site.Save();
+        public void Update() => ParentWeb.Site.Save();
         internal int NextId() => X.Elements("item").Select(i => (int)i.Attribute("id")).DefaultIfEmpty().Max() + 1;
     }
 
@@ -235,12 +235,12 @@ namespace Microsoft.SharePoint
                 if (text != null) X.Add(new XElement("v", new XAttribute("n", change.Key), text));
             }
             changes.Clear();
-            List.Web.Site.Save();
+            List.ParentWeb.Site.Save();
         }
         public void Delete()
         {
             X.Remove();
-            List.Web.Site.Save();
+            List.ParentWeb.Site.Save();
         }
     }
 
@@ -266,7 +266,7 @@ namespace Microsoft.SharePoint
             XElement x = new XElement("item", new XAttribute("uid", Guid.NewGuid()), new XAttribute("id", folder.List.NextId()),
                 new XAttribute("url", url), new XAttribute("data", Convert.ToBase64String(content)));
             folder.List.X.Add(x);
-            folder.List.Web.Site.Save();
+            folder.List.ParentWeb.Site.Save();
             return new SPFile(new SPListItem(folder.List, x));
         }
     }
@@ -282,13 +282,13 @@ namespace Microsoft.SharePoint
         public void CheckOut()
         {
             Item.X.SetAttributeValue("checkout", SPCheckOutStatus.LongTerm);
-            Item.List.Web.Site.Save();
+            Item.List.ParentWeb.Site.Save();
         }
         public void CheckIn(string comment)
         {
             Item.X.SetAttributeValue("checkout", null);
             Item.X.SetAttributeValue("checkin", comment);
-            Item.List.Web.Site.Save();
+            Item.List.ParentWeb.Site.Save();
         }
     }
 

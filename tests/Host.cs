@@ -63,8 +63,9 @@ namespace BulkListActions.Tests
 
         public static XElement Item(string tail) => Site().Descendants("item").SingleOrDefault(i => (string)i.Attribute("uid") == Id(tail));
 
-        public static XElement Item(string list, string url) => Site().Descendants("list")
-            .Single(l => (string)l.Attribute("id") == Id(list)).Elements("item").SingleOrDefault(i => (string)i.Attribute("url") == url);
+        public static XElement List(XDocument site, string tail) => site.Descendants("list").Single(l => (string)l.Attribute("id") == Id(tail));
+
+        public static XElement Item(string list, string url) => List(Site(), list).Elements("item").SingleOrDefault(i => (string)i.Attribute("url") == url);
 
         public static string Value(XElement item, string field) =>
             (string)item.Elements("v").SingleOrDefault(v => (string)v.Attribute("n") == field);

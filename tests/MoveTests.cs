@@ -36,7 +36,7 @@ namespace BulkListActions.Tests
             Assert.Equal("Contract", (string)contract.Attribute("ct"));
             Assert.Equal("Archive/Plans", (string)Host.Item("b2", "Archive/Plans").Attribute("url"));
             Assert.Equal("Plan", Host.Value(Host.Item("b2", "Archive/Plans/plan.txt"), "Title"));
-            XElement archive = Host.Site().Descendants("list").Single(l => (string)l.Attribute("id") == Host.Id("b2"));
+            XElement archive = Host.List(Host.Site(), "b2");
             Assert.Equal("true", (string)archive.Attribute("ctenabled"));
             Assert.Contains(archive.Elements("ct"), t => (string)t.Attribute("name") == "Contract");
         }
@@ -57,11 +57,11 @@ namespace BulkListActions.Tests
         [Fact]
         public void ContentTypesComeFromParentWebsAndAreAddedOnlyWithTheRightToManageTheLibrary()
         {
-            Host.Edit(site => site.Descendants("list").Single(l => (string)l.Attribute("id") == Host.Id("b2")).SetAttributeValue("perms", "AddListItems, EditListItems, DeleteListItems"));
+            Host.Edit(site => Host.List(site, "b2").SetAttributeValue("perms", "AddListItems, EditListItems, DeleteListItems"));
             Page refused = MoveTo(Open("", "b1", "c2"), "a0", "Archive");
             Assert.Contains("Can not add content types to destination library.", refused.Body);
             Assert.NotNull(Host.Item("c2"));
-            Assert.DoesNotContain(Host.Site().Descendants("list").Single(l => (string)l.Attribute("id") == Host.Id("b2")).Elements("ct"), t => (string)t.Attribute("name") == "Contract");
+            Assert.DoesNotContain(Host.List(Host.Site(), "b2").Elements("ct"), t => (string)t.Attribute("name") == "Contract");
 
             Page moved = MoveTo(Open("", "b1", "c2"), "a1", "Shared");
             Assert.Equal(HttpStatusCode.Found, moved.Status);
@@ -71,7 +71,7 @@ namespace BulkListActions.Tests
         [Fact]
         public void FoldersGoToTheLibrarysUrlAndAFailedFolderMoveShowsTheErrorPage()
         {
-            Host.Edit(site => site.Descendants("list").Single(l => (string)l.Attribute("id") == Host.Id("b2")).SetAttributeValue("title", "Old Files"));
+            Host.Edit(site => Host.List(site, "b2").SetAttributeValue("title", "Old Files"));
             MoveTo(Open("", "b1", "c3"), "a0", "Old Files");
             Assert.NotNull(Host.Item("b2", "Archive/Plans/plan.txt"));
 
@@ -85,7 +85,7 @@ namespace BulkListActions.Tests
         [InlineData("b2", "AddListItems, DeleteListItems")]
         public void MissingRightsShowTheErrorPage(string list, string permissions)
         {
-            Host.Edit(site => site.Descendants("list").Single(l => (string)l.Attribute("id") == Host.Id(list)).SetAttributeValue("perms", permissions));
+            Host.Edit(site => Host.List(site, list).SetAttributeValue("perms", permissions));
             Page page = MoveTo(Open("", "b1", "c1", "c3"), "a0", "Archive");
             Assert.Contains("You don&#39;t have sufficient rights to move documents.", page.Body);
             Assert.NotNull(Host.Item("b1", "Documents/report.txt"));
