@@ -83,9 +83,6 @@ namespace BulkListActions
         protected override void OnLoad(EventArgs e)
         {
             if (Request.HttpMethod == "POST") SPUtility.ValidateFormDigest();
-
-
-            if (Request.HttpMethod == "POST") SPUtility.ValidateFormDigest();
         }
         protected void BtnSubmit_Click(Object sender, EventArgs e)
         {

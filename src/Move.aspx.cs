@@ -95,9 +95,6 @@ namespace BulkListActions
             if (Request.HttpMethod == "POST")
                 SPUtility.ValidateFormDigest();
 
-            if (Request.HttpMethod == "POST")
-                SPUtility.ValidateFormDigest();
-
             if (!Page.IsPostBack)
             {
                 DisplayWebs();
