@@ -177,46 +177,43 @@ namespace BulkListActions
 
         private void AddMissingContentTypesToList(string webID)
         {
-            SPSecurity.CodeToRunElevated elevated = null;
             try
             {
-                if (elevated == null)
-                    elevated = delegate ()
+                SPSecurity.RunWithElevatedPrivileges(delegate ()
+                {
+                    using (SPSite site = new SPSite(referrer))
                     {
-                        using (SPSite site = new SPSite(referrer))
+                        using (SPWeb web = site.OpenWeb(new Guid(webID)))
                         {
-                            using (SPWeb web = site.OpenWeb(new Guid(webID)))
+                            SPList destList = web.Lists[ddlDestination.SelectedValue];
+                            if (destList.ContentTypesEnabled)
                             {
-                                SPList destList = web.Lists[ddlDestination.SelectedValue];
-                                if (destList.ContentTypesEnabled)
+                                ArrayList destListCTs = new ArrayList();
+                                foreach (string ct in CTNames)
                                 {
-                                    ArrayList destListCTs = new ArrayList();
-                                    foreach (string ct in CTNames)
-                                    {
-                                        destListCTs.Clear();
-                                        foreach (SPContentType t in destList.ContentTypes)
-                                            destListCTs.Add(t.Name);
+                                    destListCTs.Clear();
+                                    foreach (SPContentType t in destList.ContentTypes)
+                                        destListCTs.Add(t.Name);
 
-                                        if (!destListCTs.Contains(ct))
-                                        {
-                                            if (!canManageDestination) throw new UnauthorizedAccessException();
-                                            SPContentType siteCT = web.AvailableContentTypes[ct];
-                                            destList.ContentTypes.Add(siteCT);
-                                        }
+                                    if (!destListCTs.Contains(ct))
+                                    {
+                                        if (!canManageDestination) throw new UnauthorizedAccessException();
+                                        SPContentType siteCT = web.AvailableContentTypes[ct];
+                                        destList.ContentTypes.Add(siteCT);
                                     }
-                                    destList.Update();
                                 }
-                                else
-                                {
-                                    if (!canManageDestination) throw new UnauthorizedAccessException();
-                                    destList.ContentTypesEnabled = true;
-                                    destList.Update();
-                                    this.AddMissingContentTypesToList(webID);
-                                }
+                                destList.Update();
+                            }
+                            else
+                            {
+                                if (!canManageDestination) throw new UnauthorizedAccessException();
+                                destList.ContentTypesEnabled = true;
+                                destList.Update();
+                                this.AddMissingContentTypesToList(webID);
                             }
                         }
-                    };
-                SPSecurity.RunWithElevatedPrivileges(elevated);
+                    }
+                });
             }
             catch
             {
