@@ -43,32 +43,32 @@ namespace BulkListActions
             string itemIDs = Page.Request.QueryString["IDs"];
             listID = Page.Request.QueryString["ListID"];
             referrer = Page.Request.QueryString["referrer"];
-            using (SPSite s = new SPSite(referrer))
+            using (SPSite site = new SPSite(referrer))
             {
-                using (SPWeb w = s.OpenWeb())
+                using (SPWeb web = site.OpenWeb())
                 {
-                    if (w.Url == referrer)
+                    if (web.Url == referrer)
                     {
-                        webID = w.ID.ToString();
-                        webUrl = w.Url;
-                        listUrl = w.Lists[new Guid(listID)].DefaultViewUrl;
+                        webID = web.ID.ToString();
+                        webUrl = web.Url;
+                        listUrl = web.Lists[new Guid(listID)].DefaultViewUrl;
                     }
                 }
             }
 
             IDs = itemIDs.Split('_');
 
-            using (SPSite s = new SPSite(referrer))
+            using (SPSite site = new SPSite(referrer))
             {
-                using (SPWeb w = s.OpenWeb(new Guid(webID)))
+                using (SPWeb web = site.OpenWeb(new Guid(webID)))
                 {
-                    SPList l = w.Lists[new Guid(listID)];
+                    SPList list = web.Lists[new Guid(listID)];
 
-                    foreach (string i in IDs)
+                    foreach (string id in IDs)
                     {
                         try
                         {
-                            SPListItem item = l.GetItemByUniqueId(new Guid(i));
+                            SPListItem item = list.GetItemByUniqueId(new Guid(id));
                             if (item != null)
                             {
                                 if (item.ContentType != null)
@@ -104,16 +104,16 @@ namespace BulkListActions
         {
             try
             {
-                using (SPSite siteTarget = new SPSite(referrer))
+                using (SPSite site = new SPSite(referrer))
                 {
-                    using (SPWeb webTarget = siteTarget.OpenWeb(new Guid(webID)))
+                    using (SPWeb webSource = site.OpenWeb(new Guid(webID)))
                     {
-                        SPList listSource = webTarget.Lists[new Guid(listID)];
+                        SPList listSource = webSource.Lists[new Guid(listID)];
                         SPList listTarget;
-							if(cbWebs.SelectedValue != webTarget.ID.ToString())
-								listTarget = siteTarget.AllWebs[new Guid(cbWebs.SelectedValue)].Lists[ddlDestination.SelectedValue];
+							if(cbWebs.SelectedValue != webSource.ID.ToString())
+								listTarget = site.AllWebs[new Guid(cbWebs.SelectedValue)].Lists[ddlDestination.SelectedValue];
 							else
-								listTarget = webTarget.Lists[ddlDestination.SelectedValue];
+								listTarget = webSource.Lists[ddlDestination.SelectedValue];
 
                         //check that current user has rights to create items in destination library
                         if (listTarget.DoesUserHavePermissions(SPBasePermissions.AddListItems) &&
@@ -166,16 +166,16 @@ namespace BulkListActions
                 {
                     ddlDestination.Items.Clear();
 
-                    foreach (SPList l in web.Lists)
+                    foreach (SPList list in web.Lists)
                     {
-                        if (l.BaseType == SPBaseType.DocumentLibrary && !l.Hidden)
-                            ddlDestination.Items.Add(l.Title);
+                        if (list.BaseType == SPBaseType.DocumentLibrary && !list.Hidden)
+                            ddlDestination.Items.Add(list.Title);
                     }
                 }
             }
         }
 
-        private void AddMissingContentTypesToList(string webID)
+        private void AddMissingContentTypesToList(string destWebID)
         {
             try
             {
@@ -183,7 +183,7 @@ namespace BulkListActions
                 {
                     using (SPSite site = new SPSite(referrer))
                     {
-                        using (SPWeb web = site.OpenWeb(new Guid(webID)))
+                        using (SPWeb web = site.OpenWeb(new Guid(destWebID)))
                         {
                             SPList destList = web.Lists[ddlDestination.SelectedValue];
                             if (destList.ContentTypesEnabled)
@@ -209,7 +209,7 @@ namespace BulkListActions
                                 if (!canManageDestination) throw new UnauthorizedAccessException();
                                 destList.ContentTypesEnabled = true;
                                 destList.Update();
-                                this.AddMissingContentTypesToList(webID);
+                                this.AddMissingContentTypesToList(destWebID);
                             }
                         }
                     }
@@ -239,8 +239,7 @@ namespace BulkListActions
                 else
                 {
                     string sourceUrl = this.Web.Url + "/" + li.Folder.Url;
-                    string webUrl = destList.ParentWeb.Url;
-                    String destinationFolderUrl = webUrl + "/" + destList.RootFolder.Url + "/" + li.Folder.Name;
+                    String destinationFolderUrl = destList.ParentWeb.Url + "/" + destList.RootFolder.Url + "/" + li.Folder.Name;
                     if (!Helper.Move(sourceUrl, destinationFolderUrl))
                         throw new Exception("Can not move folder " + li.Folder.Name + ".");
                 }
