@@ -40,8 +40,7 @@ namespace BulkListActions
             referrer = Request.QueryString["referrer"];
             using (SPSite site = new SPSite(referrer))
             {
-                SPWebCollection webSPWebs = site.AllWebs;
-                foreach (SPWeb web in webSPWebs)
+                foreach (SPWeb web in site.AllWebs)
                 {
                     using (web)
                     {
@@ -128,118 +127,115 @@ namespace BulkListActions
 
         private void CreateContols()
         {
-            
+            using (SPSite site = new SPSite(referrer))
             {
-                using (SPSite site = new SPSite(referrer))
+                using (SPWeb web = site.OpenWeb(new Guid(webID)))
                 {
-                    using (SPWeb web = site.OpenWeb(new Guid(webID)))
+                    SPList list = web.Lists[new Guid(listID)];
+                    Table table = new Table();
+                    table.CellPadding = 0;
+                    table.CellSpacing = 0;
+                    table.ID = MAIN_TABLE_ID;
+                    TableRow trheader = new TableRow();
+                    table.Rows.Add(trheader);
+                    TableCell tdheader1 = new TableCell();
+                    TableCell tdheader2 = new TableCell();
+                    TableCell tdheader3 = new TableCell();
+                    TableCell tdheader4 = new TableCell();
+
+                    Label lblInclude = new Label();
+                    lblInclude.ID = "lblInclude";
+                    lblInclude.Text = "Select";
+                    lblInclude.CssClass = "ms-smallheader";
+                    tdheader1.Controls.Add(lblInclude);
+                    trheader.Cells.Add(tdheader1);
+
+                    Label lblField = new Label();
+                    lblField.ID = "lblField";
+                    lblField.Text = "";
+                    lblField.CssClass = "ms-smallheader";
+                    tdheader2.Controls.Add(lblField);
+                    trheader.Cells.Add(tdheader2);
+
+                    Label lblValue = new Label();
+                    lblValue.ID = "lblValue";
+                    lblValue.Text = "New value";
+                    lblValue.CssClass = "ms-smallheader";
+                    tdheader3.Controls.Add(lblValue);
+                    trheader.Cells.Add(tdheader3);
+
+                    Label lblDDL = new Label();
+                    lblDDL.ID = "lblDDL";
+                    lblDDL.Text = "Existing values";
+                    lblDDL.CssClass = "ms-smallheader";
+                    tdheader4.Controls.Add(lblDDL);
+                    trheader.Cells.Add(tdheader4);
+
+                    foreach (string metafield in fields)
                     {
-                        SPList list = web.Lists[new Guid(listID)];
-                        Table table = new Table();
-                        table.CellPadding = 0;
-                        table.CellSpacing = 0;
-                        table.ID = MAIN_TABLE_ID;
-                        TableRow trheader = new TableRow();
-                        table.Rows.Add(trheader);
-                        TableCell tdheader1 = new TableCell();
-                        TableCell tdheader2 = new TableCell();
-                        TableCell tdheader3 = new TableCell();
-                        TableCell tdheader4 = new TableCell();
+                        SPField field = list.Fields.GetField(metafield);
+                        SPListItem firstItem = list.Items[new Guid(IDs[0])];
+                        SPContext context = SPContext.GetContext(HttpContext.Current, firstItem.ID, new Guid(listID), web);
 
-                        Label lblInclude = new Label();
-                        lblInclude.ID = "lblInclude";
-                        lblInclude.Text = "Select";
-                        lblInclude.CssClass = "ms-smallheader";
-                        tdheader1.Controls.Add(lblInclude);
-                        trheader.Cells.Add(tdheader1);
+                        CheckBox include = new CheckBox();
+                        include.ID = string.Format(CHECK, field.InternalName);
 
-                        Label lblField = new Label();
-                        lblField.ID = "lblField";
-                        lblField.Text = "";
-                        lblField.CssClass = "ms-smallheader";
-                        tdheader2.Controls.Add(lblField);
-                        trheader.Cells.Add(tdheader2);
+                        FieldLabel labelField = new FieldLabel();
+                        labelField.ControlMode = SPControlMode.Edit;
+                        labelField.ItemId = firstItem.ID;
+                        labelField.ListId = list.ID;
+                        labelField.FieldName = field.InternalName;
+                        labelField.ItemContext = context;
+                        labelField.RenderContext = context;
+                        labelField.ID = String.Format(LABEL, field.InternalName);
 
-                        Label lblValue = new Label();
-                        lblValue.ID = "lblValue";
-                        lblValue.Text = "New value";
-                        lblValue.CssClass = "ms-smallheader";
-                        tdheader3.Controls.Add(lblValue);
-                        trheader.Cells.Add(tdheader3);
+                        FormField textField = new FormField();
+                        textField.ControlMode = SPControlMode.Edit;
+                        textField.ItemId = firstItem.ID;
+                        textField.ListId = list.ID;
+                        textField.FieldName = field.InternalName;
+                        textField.ItemContext = context;
+                        textField.RenderContext = context;
+                        textField.ID = string.Format(FIELD, field.InternalName);
 
-                        Label lblDDL = new Label();
-                        lblDDL.ID = "lblDDL";
-                        lblDDL.Text = "Existing values";
-                        lblDDL.CssClass = "ms-smallheader";
-                        tdheader4.Controls.Add(lblDDL);
-                        trheader.Cells.Add(tdheader4);
-
-                        foreach (string metafield in fields)
+                        DropDownList ddl = new DropDownList();
+                        ddl.ID = string.Format(DROPDOWN, field.InternalName);
+                        ddl.Items.Add("Select from existing values...");
+                        foreach (string id in IDs)
                         {
-                            SPField field = list.Fields.GetField(metafield);
-                            SPListItem item1 = list.Items[new Guid(IDs[0])];
-                            SPContext context = SPContext.GetContext(HttpContext.Current, item1.ID, new Guid(listID), web);
+                            SPListItem item = list.Items[new Guid(id)];
 
-                            CheckBox include = new CheckBox();
-                            include.ID = string.Format(CHECK, field.InternalName);
-
-                            FieldLabel labelField = new FieldLabel();
-                            labelField.ControlMode = SPControlMode.Edit;
-                            labelField.ItemId = item1.ID;
-                            labelField.ListId = list.ID;
-                            labelField.FieldName = field.InternalName;
-                            labelField.ItemContext = context;
-                            labelField.RenderContext = context;
-                            labelField.ID = String.Format(LABEL, field.InternalName);
-
-                            FormField textField = new FormField();
-                            textField.ControlMode = SPControlMode.Edit;
-                            textField.ItemId = item1.ID;
-                            textField.ListId = list.ID;
-                            textField.FieldName = field.InternalName;
-                            textField.ItemContext = context;
-                            textField.RenderContext = context;
-                            textField.ID = string.Format(FIELD, field.InternalName);
-
-                            DropDownList ddl = new DropDownList();
-                            ddl.ID = string.Format(DROPDOWN, field.InternalName);
-                            ddl.Items.Add("Select from existing values...");
-                            foreach (string id in IDs)
-                            {
-                                SPListItem item = list.Items[new Guid(id)];
-
-                               if (item[metafield] != null)
-                                    ddl.Items.Add(item[metafield].ToString());
-                            }
-                            RemoveDuplicateItems(ddl);
-                            ddl.SelectedIndex = 0;
-
-
-                            TableRow trrow = new TableRow();
-                            table.Rows.Add(trrow);
-                            TableCell tdrow1 = new TableCell();
-                            TableCell tdrow2 = new TableCell();
-                            TableCell tdrow3 = new TableCell();
-                            TableCell tdrow4 = new TableCell();
-
-                            tdrow1.Controls.Add(include);
-                            tdrow2.Controls.Add(labelField);
-                            tdrow3.Controls.Add(textField);
-                            tdrow4.Controls.Add(ddl);
-
-                            tdrow1.CssClass = LABEL_CSS;
-                            tdrow2.CssClass = LABEL_CSS;
-                            tdrow3.CssClass = FIELD_CSS;
-                            tdrow4.CssClass = FIELD_CSS;
-
-                            trrow.Cells.Add(tdrow1);
-                            trrow.Cells.Add(tdrow2);
-                            trrow.Cells.Add(tdrow3);
-                            trrow.Cells.Add(tdrow4);
-
+                           if (item[metafield] != null)
+                                ddl.Items.Add(item[metafield].ToString());
                         }
-                        pnlMetadata.Controls.Add(table);
+                        RemoveDuplicateItems(ddl);
+                        ddl.SelectedIndex = 0;
+
+
+                        TableRow trrow = new TableRow();
+                        table.Rows.Add(trrow);
+                        TableCell tdrow1 = new TableCell();
+                        TableCell tdrow2 = new TableCell();
+                        TableCell tdrow3 = new TableCell();
+                        TableCell tdrow4 = new TableCell();
+
+                        tdrow1.Controls.Add(include);
+                        tdrow2.Controls.Add(labelField);
+                        tdrow3.Controls.Add(textField);
+                        tdrow4.Controls.Add(ddl);
+
+                        tdrow1.CssClass = LABEL_CSS;
+                        tdrow2.CssClass = LABEL_CSS;
+                        tdrow3.CssClass = FIELD_CSS;
+                        tdrow4.CssClass = FIELD_CSS;
+
+                        trrow.Cells.Add(tdrow1);
+                        trrow.Cells.Add(tdrow2);
+                        trrow.Cells.Add(tdrow3);
+                        trrow.Cells.Add(tdrow4);
+
                     }
+                    pnlMetadata.Controls.Add(table);
                 }
             }
         }
@@ -374,8 +370,7 @@ namespace BulkListActions
         private SPFieldUserValue ConvertLoginName(SPWeb web, string userid)
         {
             SPUser user = web.EnsureUser(userid);
-            SPFieldUserValue fuv = new SPFieldUserValue(web, user.ID, user.LoginName);
-            return fuv;
+            return new SPFieldUserValue(web, user.ID, user.LoginName);
         }
 
         private void RemoveDuplicateItems(DropDownList ddl)
