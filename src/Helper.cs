@@ -4,7 +4,6 @@ using System.Linq;
 using System.Web;
 using Microsoft.SharePoint;
 using System.Collections.Specialized;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebPartPages;
 using System.Web.UI;
 using System.Net;
@@ -49,11 +48,11 @@ namespace BulkListActions
             }
 
             // Initialize the library
-            string state = string.Format(CultureInfo.InvariantCulture,
+            string script = string.Format(CultureInfo.InvariantCulture,
              "$(function(){{ListItemSelection_Init('{0}', 'WebPart{1}');}});",
              clientID, lvwp.Qualifier);
             page.ClientScript.RegisterStartupScript(typeof(SelectItemsAction), 
-                clientID, state, true);
+                clientID, script, true);
         }
 
         /// <summary>

@@ -337,9 +337,3 @@ namespace Microsoft.SharePoint.Utilities
         }
     }
 }
-
-namespace Microsoft.SharePoint.Workflow
-{
-    // Helper.cs imports this namespace; nothing of it is called.
-    internal class NamespaceMarker { }
-}
